@@ -9,8 +9,6 @@
  */
 using AutoMapper;
 using CommunityToolkit.Mvvm.ComponentModel;
-using I18n;
-using Microsoft.Extensions.Logging;
 using Module.Bos6000.Resources;
 using NLog;
 using System.Collections.ObjectModel;
@@ -31,7 +29,6 @@ using Biz.Bos6000;
 using Core.Utils;
 using Core.Extensions;
 using SolleRa.WpfModule.Controls.Controls;
-using Core.Interfaces;
 
 namespace Module.Bos6000
 {
@@ -124,7 +121,7 @@ namespace Module.Bos6000
             var config = new MapperConfiguration(cfg =>
             {
                 cfg.CreateMap<BosOriginRecord, BosRecord>();
-            },new LoggerFactory());
+            });
 
             _mapper = config.CreateMapper();
             return _mapper;
