@@ -45,7 +45,7 @@ var plcConfig = new S7PlcConfig
         new S7PlcNode { Key = "VinFeedback", Title = "零件码反馈" }
     ]
 };
-EventCenter.Instance.Subscribe<string>("点焊扫码", code => Console.WriteLine($"扫码事件: {code}"));
+EventCenter.Instance.Subscribe<string>(plcConfig.GetNode("Vin")!.Title, code => Console.WriteLine($"扫码事件: {code}"));
 var biz = new BosBiz(hostDb, "R1_Timer")
 {
     PlcConfig = plcConfig,

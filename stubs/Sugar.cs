@@ -22,6 +22,7 @@ namespace SolleRa.Sugar
     {
         private readonly NLog.ILogger _logger = NLog.LogManager.GetCurrentClassLogger();
         private readonly string _connectionString;
+        private readonly DataOptions _options;
 
         public Sugar(SqlSugarConfig config)
         {
@@ -33,12 +34,13 @@ namespace SolleRa.Sugar
                 Database = config.Database,
                 Timeout = 3
             }.ConnectionString;
+            _options = new DataOptions().UsePostgreSQL(_connectionString);
         }
 
         /// <summary>
         /// 打开数据库连接
         /// </summary>
-        public DataConnection Open() => new DataConnection(new DataOptions().UsePostgreSQL(_connectionString));
+        public DataConnection Open() => new DataConnection(_options);
 
         /// <summary>
         /// 测试数据库连接
