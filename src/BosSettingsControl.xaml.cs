@@ -1,8 +1,9 @@
 /*
  * Backs the BOS spot-welding settings page by wiring a view model to load, save and reset. The
  * control creates the view model, makes it the binding context and listens to its SettingsChanged
- * event, which fires on every property change and marks the page unsaved. Load and reset both copy
- * the module settings into the view model and then clear the unsaved flag. Save converts the view
+ * event, which fires on every property or mapping-row change and marks the page unsaved. Load copies
+ * the module settings, and reset the default settings, into the view model and then clears the
+ * unsaved flag. Save converts the view
  * model back into a BosModuleSettings and writes it to the module's config file path.
  */
 using Core.Utils;
@@ -66,9 +67,9 @@ namespace Module.Bos6000
 
         protected override async Task OnResetToDefaultAsync()
         {
-            // Reloads whatever GetModuleSettings returns, using the same steps as
+            // Loads a new BosModuleSettings, which holds the defaults, using the same steps as
             // OnLoadSettingsAsync.
-            BosModuleSettings settings = Bos6000Module.GetModuleSettings();
+            BosModuleSettings settings = new BosModuleSettings();
             _vm.LoadSettings(settings);
             HasUnsavedChanges = false;
         }
@@ -126,6 +127,13 @@ namespace Module.Bos6000
         /// </summary>
         public BosSettingsViewModel()
         {
+            // 点表行的增删和编辑也通知设置改变
+            PointMappings.CollectionChanged += (s, e) =>
+            {
+                if (e.NewItems != null)
+                    foreach (TimerMappingItem item in e.NewItems) item.PropertyChanged += (_, _) => OnSettingsChanged();
+                OnSettingsChanged();
+            };
             // 默认添加
             PointMappings.Add(new TimerMappingItem { TimerName = "R1_Timer", PointCount = 15 });
             PointMappings.Add(new TimerMappingItem { TimerName = "R2_Timer", PointCount = 20 });
@@ -207,9 +215,9 @@ namespace Module.Bos6000
         }
 
         /// <summary>
-        /// Only the view model's own properties pass through here, so adding, removing or editing a
-        /// mapping row does not raise SettingsChanged; the generated setters call this only when
-        /// the new value differs from the old one.
+        /// Only the view model's own properties pass through here; mapping rows raise
+        /// SettingsChanged through the handlers set in the constructor. The generated setters call
+        /// this only when the new value differs from the old one.
         /// </summary>
         protected override void OnPropertyChanged(System.ComponentModel.PropertyChangedEventArgs e)
         {

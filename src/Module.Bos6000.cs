@@ -179,11 +179,8 @@ namespace Module.Bos6000
             BosProcessWatcher.Instance.Start();
             Log.Debug("BOS6000进程监听启动");
 
-            BosProcessWatcher.Instance.ProcessStatusChanged += (isRunning) =>
-            {
-                SystemReadinessStateMachine.Instance
-                    .SetCondition(ReadyCondition_SOFTWARE, isRunning);
-            };
+            BosProcessWatcher.Instance.ProcessStatusChanged -= OnProcessStatusChanged;
+            BosProcessWatcher.Instance.ProcessStatusChanged += OnProcessStatusChanged;
             // 设置初始条件（先强制刷新状态）
             SystemReadinessStateMachine.Instance
                 .SetCondition(ReadyCondition_SOFTWARE, BosProcessWatcher.Instance.IsRunning);
@@ -204,11 +201,17 @@ namespace Module.Bos6000
                     return isRunning;
                 }, true);
         }
+        private void OnProcessStatusChanged(bool isRunning)
+        {
+            SystemReadinessStateMachine.Instance
+                .SetCondition(ReadyCondition_SOFTWARE, isRunning);
+        }
         private void StopWatcher()
         {
             // The condition is set to true before it is removed, so a readiness check that runs
             // between the two calls does not count the stopped watcher as a failure.
             BosProcessWatcher.Instance.Stop();
+            BosProcessWatcher.Instance.ProcessStatusChanged -= OnProcessStatusChanged;
             // 停止进程监控后，视为所有条件满足，以便后续正常运行
             // 设置条件为满足状态表示不关心此条件
             SystemReadinessStateMachine.Instance.SetCondition(ReadyCondition_SOFTWARE, true);
@@ -484,8 +487,9 @@ namespace Module.Bos6000
                 _logger.Error("未找到PLC节点配置, Key: " + VinNodeKey);
                 throw new Exception("未找到PLC节点配置, Key: " + VinNodeKey);
             }
+            // 零件码反馈节点可选，未配置时不验证
             var feedbackNode = PlcConfig.GetNode(VinFeedbackNodeKey);
-            if (feedbackNode == null)
+            if (NeedFeedbackVin && feedbackNode == null)
             {
                 _logger.Error("未找到PLC节点配置, Key: " + VinFeedbackNodeKey);
                 throw new Exception("未找到PLC节点配置, Key: " + VinFeedbackNodeKey);
@@ -586,7 +590,7 @@ namespace Module.Bos6000
         }
         /// <summary>
         /// The id returned by AddProcess for the current cycle. HandleEndSignal passes it to
-        /// StopProcess; it is zero until the first successful AddProcess.
+        /// StopProcess; it is zero when the current cycle added no process row.
         /// </summary>
         private int _processId;
         /// <summary>
@@ -599,6 +603,7 @@ namespace Module.Bos6000
         {
             // 验证PLC节点
             var node = ValidateAndGetPlcNodes();
+            _processId = 0;
             // 更新UI
             await UIThreadHelper.InvokeAsync(() =>
             {

@@ -42,7 +42,7 @@ namespace Bos6000.Tests
         }
 
         [Fact]
-        public void PropertyChangeRaisesSettingsChanged_CommandsAddAndRemoveRows()
+        public void PropertyAndRowChangesRaiseSettingsChanged_CommandsAddAndRemoveRows()
         {
             var vm = new BosSettingsViewModel();
             var changes = 0;
@@ -51,7 +51,9 @@ namespace Bos6000.Tests
             Assert.Equal(1, changes);
 
             vm.AddMappingCommand.Execute(null);
+            vm.PointMappings[^1].PointCount = 8;
             vm.RemoveMappingCommand.Execute(vm.PointMappings[0]);
+            Assert.Equal(4, changes);
             Assert.Equal(["R2_Timer", "New_Timer"], vm.PointMappings.Select(m => m.TimerName));
         }
 

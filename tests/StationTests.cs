@@ -13,7 +13,7 @@ namespace Bos6000.Tests
         private static S7PlcConfig PlcConfig(string name, params string[] keys) =>
             new() { Name = name, Nodes = keys.Select(k => new S7PlcNode { Key = k, Title = $"{name}.{k}" }).ToList() };
 
-        private static MonitorBlockViewModel InitStation(S7PlcConfig plcConfig, bool minimizeLayout = false)
+        private static MonitorBlockViewModel InitStation(S7PlcConfig plcConfig, bool minimizeLayout = false, string? feedbackKey = "VinFeedback")
         {
             var biz = new BosBiz(new Sugar(TestEnv.HostDb), "R1_Timer")
             {
@@ -21,7 +21,7 @@ namespace Bos6000.Tests
                 VinNodeKey = "Vin",
                 StartNodeKey = "Start",
                 EndNodeKey = "End",
-                VinFeedbackNodeKey = "VinFeedback",
+                VinFeedbackNodeKey = feedbackKey,
                 MinimizeLayout = minimizeLayout
             };
             var vm = new MonitorBlockViewModel();
@@ -41,7 +41,7 @@ namespace Bos6000.Tests
         }
 
         [Fact]
-        public void PartCode_PublishedRawOnNodeTitle_AndFedBack()
+        public void PartCode_PublishedRawOnNodeTitle_AndFedBack_FeedbackKeyOptional()
         {
             var plcConfig = PlcConfig("PLC_Vin", "Vin", "Start", "End", "VinFeedback");
             string? published = null;
@@ -51,6 +51,12 @@ namespace Bos6000.Tests
             plcConfig.GetPlc().SetValue("Vin", "LFV123\0\0\r\n");
             Assert.Equal("LFV123\0\0\r\n", published);
             Assert.Equal("LFV123\0\0\r\n", plcConfig.GetPlc().GetValue("VinFeedback"));
+
+            var noFeedback = PlcConfig("PLC_NoFeedback", "Vin", "Start", "End");
+            EventCenter.Instance.Subscribe<string>("PLC_NoFeedback.Vin", code => published = code);
+            InitStation(noFeedback, feedbackKey: null);
+            noFeedback.GetPlc().SetValue("Vin", "LFV456");
+            Assert.Equal("LFV456", published);
         }
 
         [Fact]
