@@ -13,6 +13,10 @@ namespace Biz.Bos6000
         private readonly NLog.ILogger _logger = LogManager.GetCurrentClassLogger();
         private readonly SolleRa.Sugar.Sugar _db;
         /// <summary>
+        /// BOS6000数据库，每个周期开始时按bos.conf的DbConfig创建
+        /// </summary>
+        private SolleRa.Sugar.Sugar? _bosDb;
+        /// <summary>
         /// 创建时的同步上下文，记录事件在此上下文中触发，以便订阅者更新绑定的集合
         /// </summary>
         private readonly SynchronizationContext? _context = SynchronizationContext.Current;
@@ -44,7 +48,8 @@ namespace Biz.Bos6000
             {
                 _timer?.Dispose();
                 _records = new List<BosRecord>();
-                using var bos = OpenBosDb();
+                _bosDb = new SolleRa.Sugar.Sugar(Bos6000Module.GetModuleSettings()!.DbConfig);
+                using var bos = _bosDb.Open();
                 _lastId = bos.GetTable<BosOriginRecord>().Where(r => r.TimerName == TimerName).Max(r => (int?)r.Id) ?? 0;
                 _timer = new Timer(_ =>
                 {
@@ -73,13 +78,11 @@ namespace Biz.Bos6000
             await db.BulkCopyAsync(records);
         }
 
-        private DataConnection OpenBosDb() => new SolleRa.Sugar.Sugar(Bos6000Module.GetModuleSettings()!.DbConfig).Open();
-
         private void Poll()
         {
             try
             {
-                using var bos = OpenBosDb();
+                using var bos = _bosDb!.Open();
                 var rows = bos.GetTable<BosOriginRecord>()
                     .Where(r => r.TimerName == TimerName && r.Id > _lastId)
                     .OrderBy(r => r.Id)
