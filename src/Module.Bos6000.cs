@@ -319,17 +319,17 @@ namespace Module.Bos6000
         /// InitUI. Each record updates five fields and appends one point to each of the four chart
         /// buffers.
         /// </summary>
-        private void _bosService_OnDataReceived(BosRecord arg1, List<BosRecord> arg2)
+        private void _bosService_OnDataReceived(BosRecord newRecord, List<BosRecord> cycleRecords)
         {
-            _blockViewModel.SetDisplay(nameof(BosRecord.IActual1), arg1.IActual1.ToString());
-            _blockViewModel.SetDisplay(nameof(BosRecord.IActual2), arg1.IActual2.ToString());
-            _blockViewModel.SetDisplay(nameof(BosRecord.WeldTimeActualValue), arg1.WeldTimeActualValue.ToString());
-            _blockViewModel.SetDisplay(nameof(BosRecord.VoltageActualValue), arg1.VoltageActualValue.ToString());
-            _blockViewModel.SetDisplay(nameof(BosRecord.SpotName), arg1.SpotName.ToString());
-            _current1Data.Add(arg1.IActual1.Value);
-            _current2Data.Add(arg1.IActual2.Value);
-            _voltageData.Add(arg1.VoltageActualValue.Value);
-            _timeData.Add(arg1.WeldTimeActualValue.Value);
+            _blockViewModel.SetDisplay(nameof(BosRecord.IActual1), newRecord.IActual1.ToString());
+            _blockViewModel.SetDisplay(nameof(BosRecord.IActual2), newRecord.IActual2.ToString());
+            _blockViewModel.SetDisplay(nameof(BosRecord.WeldTimeActualValue), newRecord.WeldTimeActualValue.ToString());
+            _blockViewModel.SetDisplay(nameof(BosRecord.VoltageActualValue), newRecord.VoltageActualValue.ToString());
+            _blockViewModel.SetDisplay(nameof(BosRecord.SpotName), newRecord.SpotName.ToString());
+            _current1Data.Add(newRecord.IActual1.Value);
+            _current2Data.Add(newRecord.IActual2.Value);
+            _voltageData.Add(newRecord.VoltageActualValue.Value);
+            _timeData.Add(newRecord.WeldTimeActualValue.Value);
         }
         /// <summary>
         /// 初始化
@@ -441,13 +441,13 @@ namespace Module.Bos6000
             InitWatcher();
         }
         // 添加缓存字段
-        private Lazy<(S7PlcNode startNode, S7PlcNode endNode, S7PlcNode vinNode, S7PlcNode pinFeedbackNode)> _plcNodesCache = new Lazy<(S7PlcNode startNode, S7PlcNode endNode, S7PlcNode vinNode, S7PlcNode pinFeedbackNode)>();
+        private Lazy<(S7PlcNode startNode, S7PlcNode endNode, S7PlcNode vinNode, S7PlcNode vinFeedbackNode)> _plcNodesCache = new Lazy<(S7PlcNode startNode, S7PlcNode endNode, S7PlcNode vinNode, S7PlcNode vinFeedbackNode)>();
 
         /// <summary>
         /// 验证并返回所有PLC节点的组合验证方法
         /// </summary>
         /// <returns>该组合节点是否验证成功</returns>
-        private (S7PlcNode startNode, S7PlcNode endNode, S7PlcNode vinNode, S7PlcNode pinFeedbackNode) ValidateAndGetPlcNodes()
+        private (S7PlcNode startNode, S7PlcNode endNode, S7PlcNode vinNode, S7PlcNode vinFeedbackNode) ValidateAndGetPlcNodes()
         {
             // Once a successful validation has stored the nodes, they are returned from the cache.
             // A failed validation throws before anything is cached, so every later call validates
@@ -497,7 +497,7 @@ namespace Module.Bos6000
             // Replaces the default-constructed Lazy with one that wraps the found nodes. Reading
             // Value at once marks it as created, so the check at the top returns early on later
             // calls.
-            _plcNodesCache = new Lazy<(S7PlcNode startNode, S7PlcNode endNode, S7PlcNode vinNode, S7PlcNode pinFeedbackNode)>(() => (startNode, endNode, vinNode, feedbackNode));
+            _plcNodesCache = new Lazy<(S7PlcNode startNode, S7PlcNode endNode, S7PlcNode vinNode, S7PlcNode vinFeedbackNode)>(() => (startNode, endNode, vinNode, feedbackNode));
             // 如果所有节点都存在，返回成功
             return _plcNodesCache.Value;
         }
@@ -558,7 +558,7 @@ namespace Module.Bos6000
                 try
                 {
                     _logger.Debug($"{Title}开始写入反馈{code}");
-                    _plc.WriteNode(nodes.pinFeedbackNode, code);
+                    _plc.WriteNode(nodes.vinFeedbackNode, code);
                     _logger.Debug($"{Title}写入反馈{code}成功");
                 }
                 catch (Exception ex)
