@@ -99,12 +99,7 @@ namespace Module.Bos6000
         private async Task<bool> TestDbConnection()
         {
             var sugar = new SolleRa.Sugar.Sugar(GetModuleSettings().DbConfig);
-            var isConnected = sugar.TestConnection();
-            if (!isConnected)
-            {
-                return false;
-            }
-            return true;
+            return sugar.TestConnection();
         }
 
         /// <summary>
@@ -602,7 +597,7 @@ namespace Module.Bos6000
         private async Task StartHandler()
         {
             // 验证PLC节点
-            var node = ValidateAndGetPlcNodes();
+            ValidateAndGetPlcNodes();
             _processId = 0;
             // 更新UI
             await UIThreadHelper.InvokeAsync(() =>
